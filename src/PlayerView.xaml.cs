@@ -1,0 +1,27 @@
+using System.Windows;
+using System.Windows.Controls;
+using PandAmp.ViewModels;
+
+namespace PandAmp.Views;
+
+public partial class PlayerView : UserControl
+{
+    public PlayerView()
+    {
+        InitializeComponent();
+    }
+
+    private async void BtnAddStation_Click(object sender, RoutedEventArgs e)
+    {
+        // Without a MainViewModel there is nothing to create a station in, so the click is
+        // ignored.
+        if (DataContext is not MainViewModel vm)
+            return;
+        var owner = Window.GetWindow(this);
+        var dlg = new AddStationDialog(vm) { Owner = owner };
+        // Creates a station only when the dialog was confirmed and a token was picked; cancelling,
+        // closing or confirming with no selection does nothing.
+        if (dlg.ShowDialog() == true && dlg.SelectedMusicToken != null)
+            await vm.CreateStationFromTokenAsync(dlg.SelectedMusicToken);
+    }
+}
