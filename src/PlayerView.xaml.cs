@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using PandAmp.Models;
 using PandAmp.ViewModels;
 
 namespace PandAmp.Views;
@@ -23,5 +25,11 @@ public partial class PlayerView : UserControl
         // closing or confirming with no selection does nothing.
         if (dlg.ShowDialog() == true && dlg.SelectedMusicToken != null)
             await vm.CreateStationFromTokenAsync(dlg.SelectedMusicToken);
+    }
+
+    private void LstStations_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (DataContext is MainViewModel vm && LstStations.SelectedItem is Station station)
+            vm.SelectStationCommand.Execute(station);
     }
 }

@@ -259,7 +259,8 @@ namespace PandAmp.ViewModels
 
         /// <summary>
         /// Settings are loaded first and then overwritten, so fields this view model does not own
-        /// keep their stored values. The password is saved whether or not RememberMe is set.
+        /// keep their stored values, and so does the last station while none is current (as at
+        /// login, before it is restored). The password is saved whether or not RememberMe is set.
         /// </summary>
         private void SaveSettings()
         {
@@ -267,7 +268,7 @@ namespace PandAmp.ViewModels
             settings.Email = Email;
             settings.Password = Password;
             settings.RememberMe = RememberMe;
-            settings.LastStationToken = CurrentStation?.StationToken;
+            settings.LastStationToken = CurrentStation?.StationToken ?? settings.LastStationToken;
             settings.Volume = Volume;
             settings.Balance = Balance;
             SettingsManager.Save(settings);
