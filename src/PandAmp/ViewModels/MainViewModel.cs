@@ -430,9 +430,9 @@ namespace PandAmp.ViewModels
                 try
                 {
                     var songs = await _pandora.GetPlaylistAsync(CurrentStation.StationToken);
-                    foreach (var song in songs)
+                    foreach (var fetched in songs)
                     {
-                        _songQueue.Enqueue(song);
+                        _songQueue.Enqueue(fetched);
                     }
                 }
                 catch (Exception ex)
