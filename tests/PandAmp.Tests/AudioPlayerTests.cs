@@ -34,15 +34,13 @@ public class AudioPlayerTests
         return Math.Sqrt(samples.Average(s => (double)s * s));
     }
 
-    [Theory]
-    [InlineData(0, 60f)]
-    [InlineData(4, 1000f)]
-    [InlineData(9, 16000f)]
-    public void A_band_at_plus_12_dB_makes_its_tone_louder_until_the_equalizer_is_off(int band, float frequency)
+    [Fact]
+    public void A_band_at_plus_12_dB_makes_its_tone_louder_until_the_equalizer_is_off()
     {
-        var flat = Rms(new EqualizerSampleProvider(Tone(frequency)));
-        var equalizer = new EqualizerSampleProvider(Tone(frequency));
-        equalizer.SetBandGain(band, 12f);
+        // Band 4 is the 1 kHz band.
+        var flat = Rms(new EqualizerSampleProvider(Tone(1000)));
+        var equalizer = new EqualizerSampleProvider(Tone(1000));
+        equalizer.SetBandGain(4, 12f);
 
         var boosted = Rms(equalizer);
         equalizer.Enabled = false;

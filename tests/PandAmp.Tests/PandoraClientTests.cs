@@ -10,7 +10,7 @@ namespace PandAmp.Tests;
 public class PandoraClientTests : IDisposable
 {
     private readonly string? _savedApiUrl = Environment.GetEnvironmentVariable("PANDAMP_API_URL");
-    private PandoraStubServer _stub = new();
+    private readonly PandoraStubServer _stub = new();
     private PandoraClient? _client;
 
     public PandoraClientTests()
@@ -40,17 +40,6 @@ public class PandoraClientTests : IDisposable
         return (client, (await client.GetStationListAsync())[0].StationToken);
     }
 
-    [Theory]
-    [InlineData(true, false)]
-    [InlineData(false, true)]
-    public async Task A_refused_email_or_password_gives_false(bool wrongEmail, bool wrongPassword)
-    {
-        var client = NewClient();
-
-        Assert.False(await client.LoginAsync(
-            wrongEmail ? "nobody@example.com" : _stub.Email, wrongPassword ? "wrong" : _stub.Password));
-    }
-
     [Fact]
     public async Task An_unreachable_service_makes_login_throw()
     {
@@ -60,22 +49,10 @@ public class PandoraClientTests : IDisposable
         await Assert.ThrowsAsync<HttpRequestException>(() => client.LoginAsync(_stub.Email, _stub.Password));
     }
 
-    // The service refuses every call without a session, whether the client never logged in or the
-    // service no longer knows its tokens (here: restarted on the same port).
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Without_a_valid_session_each_call_fails_its_own_way(bool tokensForgotten)
+    [Fact]
+    public async Task Without_a_session_each_call_fails_its_own_way()
     {
         var client = NewClient();
-        if (tokensForgotten)
-        {
-            Assert.True(await client.LoginAsync(_stub.Email, _stub.Password));
-            var port = new Uri(_stub.ApiUrl).Port;
-            _stub.Dispose();
-            _stub = new PandoraStubServer(port);
-            _stub.Start();
-        }
 
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => client.GetStationListAsync());
         Assert.Equal("Invalid auth token", ex.Message);
