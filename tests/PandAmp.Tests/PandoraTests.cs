@@ -13,8 +13,13 @@ public class PandoraTests
     public Task Login_lists_the_account_stations_sorted_by_name() => UiThread.Run(async () =>
     {
         using var env = new TestEnvironment();
-        using var vm = await env.LogInAsync();
+        using var vm = new MainViewModel { Email = env.Server.Email, Password = env.Server.Password };
+        vm.LoginCommand.Execute(null);
+        // A second login can't start while the first runs.
+        Assert.False(vm.LoginCommand.CanExecute(null));
+        await Until(() => !vm.IsLoggingIn);
 
+        Assert.True(vm.LoginCommand.CanExecute(null));
         Assert.True(vm.IsLoggedIn);
         Assert.False(vm.ShowLogin);
         Assert.Equal("Loaded 2 stations.", vm.StatusMessage);
