@@ -36,10 +36,10 @@ public class PlaybackTests
             Assert.Same(vm.Stations[0], vm.CurrentStation);
             Assert.Same(started[0], vm.CurrentSong);
             Assert.InRange(vm.TotalDuration.TotalSeconds, 1.5, 2.5);
+            await Until(() => vm.CurrentPosition > TimeSpan.Zero);
 
             await Until(() => started.Count == 2 && vm.IsPlaying);
             Assert.NotEqual(started[0].TrackToken, started[1].TrackToken);
-            Assert.True(vm.CurrentPosition < vm.TotalDuration);
         }
     });
 
