@@ -176,9 +176,11 @@ namespace PandoraStub
                 throw new Failure(1002, "Invalid partner login");
             var token = NewToken();
             _partnerTokens.Add(token);
-            // 4 bytes of anything, then the server's Unix time in ASCII digits.
+            // 4 bytes of anything, then the server's Unix time in ASCII digits; the last block is
+            // filled as the service fills it, each fill byte holding the number of fill bytes.
             var time = RandomNumberGenerator.GetBytes(4)
                 .Concat(Encoding.ASCII.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString())).ToArray();
+            time = time.Concat(Enumerable.Repeat((byte)(8 - time.Length % 8), 8 - time.Length % 8)).ToArray();
             var syncTime = Convert.ToHexStringLower(Blowfish(SyncTimeKey, time, true));
             return new { partnerId = PartnerId, partnerAuthToken = token, syncTime };
         }

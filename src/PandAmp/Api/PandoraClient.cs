@@ -60,9 +60,10 @@ namespace PandAmp.Api
                 });
                 var partnerAuthToken = (string)partner["partnerAuthToken"]!;
 
-                // syncTime decrypts to 4 bytes of padding and then the server's Unix time in digits.
+                // syncTime decrypts to 4 bytes of padding and then the server's Unix time in digits;
+                // whatever fills the last block after the digits is ignored.
                 var syncTime = Blowfish(DecryptKey, Convert.FromHexString((string)partner["syncTime"]!), false);
-                var serverTime = long.Parse(Encoding.ASCII.GetString(syncTime, 4, syncTime.Length - 4).TrimEnd('\0'));
+                var serverTime = long.Parse(string.Concat(Encoding.ASCII.GetString(syncTime, 4, syncTime.Length - 4).TakeWhile(char.IsAsciiDigit)));
                 _syncTimeOffset = serverTime - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 _partnerId = (string)partner["partnerId"]!;
                 _authToken = partnerAuthToken;
