@@ -46,13 +46,15 @@ public partial class AboutWindow : Window
         // layout pass. The credits start just below the visible area.
         Loaded += (_, _) =>
         {
+            // Fixing the panel width to the canvas lets the centred, wrapping lines wrap inside
+            // the canvas; without it a Canvas gives its child unlimited width. The layout is
+            // redone before the height is read, so it counts the wrapped lines.
+            CreditsPanel.Width = ScrollCanvas.ActualWidth;
+            CreditsPanel.UpdateLayout();
             _creditsHeight = CreditsPanel.ActualHeight;
             var canvasHeight = ScrollCanvas.ActualHeight;
             _scrollOffset = canvasHeight;
             Canvas.SetTop(CreditsPanel, _scrollOffset);
-            // Fixing the panel width to the canvas lets the centred, wrapping lines wrap inside
-            // the canvas; without it a Canvas gives its child unlimited width.
-            CreditsPanel.Width = ScrollCanvas.ActualWidth;
             _scrollTimer.Start();
         };
 

@@ -22,7 +22,7 @@ public partial class AddStationDialog : Window
 
     private void TxtSearch_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && BtnSearch.IsEnabled)
             DoSearch();
     }
 
@@ -46,8 +46,8 @@ public partial class AddStationDialog : Window
         // Old results are cleared first so the status text, which shares the list's grid row, is
         // not drawn over stale items.
         LstResults.ItemsSource = null;
-        // Search stays disabled until this request finishes. Enter in the text box still reaches
-        // here, so overlapping searches stay possible.
+        // Search stays disabled until this request finishes, and Enter in the text box waits for
+        // it as well, so searches never overlap.
         BtnSearch.IsEnabled = false;
 
         try

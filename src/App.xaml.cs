@@ -13,7 +13,7 @@ public partial class App : Application
         _viewModel = new MainViewModel();
         new MainWindow(_viewModel).Show();
 
-        // The password is saved either way, so remembering can only mean logging in at once.
+        // The password is saved only while remember me is on, so then the login runs at once.
         if (_viewModel.RememberMe)
             _viewModel.LoginCommand.Execute(null);
     }

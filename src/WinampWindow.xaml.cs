@@ -243,6 +243,9 @@ public partial class WinampWindow : Window
         WindowScale.ScaleY = scale;
         _eqWindow?.SetScale(scale);
         _plWindow?.SetScale(scale);
+        // Layout is brought up to date first, so the docked windows follow the new heights.
+        UpdateLayout();
+        RepositionChildWindows();
     }
 
     public void ChangeSkin(WinampSkin newSkin)
@@ -880,7 +883,8 @@ public partial class WinampWindow : Window
     private void BtnStop_MouseUp(object s, MouseButtonEventArgs e)
     {
         if (_skin is not null) ImgBtnStop.Source = _skin.BtnStopNormal;
-        _vm?.PlayPauseCommand.Execute(null); // Stop acts as pause
+        // Stop acts as pause, and only while playing, as the media-key Stop does.
+        if (_vm?.IsPlaying == true) _vm.PlayPauseCommand.Execute(null);
     }
 
     private void BtnNext_MouseDown(object s, MouseButtonEventArgs e)
@@ -953,7 +957,7 @@ public partial class WinampWindow : Window
     private void ShadeStop_MouseUp(object s, MouseButtonEventArgs e)
     {
         if (_skin is not null) ImgShadeStop.Source = _skin.BtnStopNormal;
-        _vm?.PlayPauseCommand.Execute(null);
+        if (_vm?.IsPlaying == true) _vm.PlayPauseCommand.Execute(null);
     }
 
     private void ShadeNext_MouseDown(object s, MouseButtonEventArgs e)

@@ -12,16 +12,22 @@ namespace PandAmp.Tests;
 /// </summary>
 public class PlaybackTests
 {
-    private static async Task<(TestEnvironment, MainViewModel, List<Song>)> PlayFirstStationAsync()
+    private static List<Song> RecordStartedSongs(MainViewModel vm)
     {
-        var env = new TestEnvironment();
-        var vm = await env.LogInAsync();
         var started = new List<Song>();
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(MainViewModel.CurrentSong) && vm.CurrentSong != null)
                 started.Add(vm.CurrentSong);
         };
+        return started;
+    }
+
+    private static async Task<(TestEnvironment, MainViewModel, List<Song>)> PlayFirstStationAsync()
+    {
+        var env = new TestEnvironment();
+        var vm = await env.LogInAsync();
+        var started = RecordStartedSongs(vm);
         vm.SelectStationCommand.Execute(vm.Stations[0]);
         await Until(() => vm.IsPlaying);
         return (env, vm, started);
@@ -41,6 +47,28 @@ public class PlaybackTests
             await Until(() => started.Count == 2 && vm.IsPlaying);
             Assert.NotEqual(started[0].TrackToken, started[1].TrackToken);
         }
+    });
+
+    [Fact]
+    public Task A_station_chosen_while_another_loads_plays_only_its_own_songs() => UiThread.Run(async () =>
+    {
+        using var env = new TestEnvironment();
+        using var vm = await env.LogInAsync();
+        var started = RecordStartedSongs(vm);
+        vm.SelectStationCommand.Execute(vm.Stations[0]);
+        vm.SelectStationCommand.Execute(vm.Stations[1]);
+        await Until(() => vm.IsPlaying);
+        // Both playlist requests have been answered by now; skipping through the queue reaches
+        // any songs the first one left behind.
+        await Task.Delay(500);
+        for (var i = 0; i < 3; i++)
+        {
+            var count = started.Count;
+            vm.SkipCommand.Execute(null);
+            await Until(() => started.Count > count && vm.IsPlaying);
+        }
+        Assert.Same(vm.Stations[1], vm.CurrentStation);
+        Assert.All(started, song => Assert.Equal("Velvet Harbor", song.ArtistName));
     });
 
     [Fact]

@@ -13,6 +13,7 @@ public class SettingsTests
         {
             vm.Email = "someone@example.com";
             vm.Password = "secret";
+            vm.RememberMe = true;
             vm.Volume = 0.3;
             vm.Balance = -0.5;
         }
@@ -23,6 +24,25 @@ public class SettingsTests
         Assert.Equal(0.3, restored.Volume);
         Assert.Equal(-0.5, restored.Balance);
         Assert.Equal((float)0.3, restored.Player.Volume);
+    }
+
+    [Fact]
+    public void The_password_is_not_kept_when_remember_me_is_off()
+    {
+        using var env = new TestEnvironment();
+        using (var vm = new MainViewModel())
+        {
+            vm.Email = "someone@example.com";
+            vm.Password = "secret";
+            vm.RememberMe = true;
+        }
+        using (var vm = new MainViewModel())
+            vm.RememberMe = false;
+
+        using var restored = new MainViewModel();
+        Assert.Equal("someone@example.com", restored.Email);
+        Assert.Equal(string.Empty, restored.Password);
+        Assert.DoesNotContain("secret", File.ReadAllText(env.SettingsFile));
     }
 
     [Fact]

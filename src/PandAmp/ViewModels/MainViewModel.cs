@@ -260,13 +260,13 @@ namespace PandAmp.ViewModels
         /// <summary>
         /// Settings are loaded first and then overwritten, so fields this view model does not own
         /// keep their stored values, and so does the last station while none is current (as at
-        /// login, before it is restored). The password is saved whether or not RememberMe is set.
+        /// login, before it is restored). The password is saved only while RememberMe is set.
         /// </summary>
         private void SaveSettings()
         {
             var settings = SettingsManager.Load();
             settings.Email = Email;
-            settings.Password = Password;
+            settings.Password = RememberMe ? Password : string.Empty;
             settings.RememberMe = RememberMe;
             settings.LastStationToken = CurrentStation?.StationToken ?? settings.LastStationToken;
             settings.Volume = Volume;
@@ -394,7 +394,11 @@ namespace PandAmp.ViewModels
                 {
                     IsLoading = true;
                     StatusMessage = "Loading playlist...";
-                    var songs = await _pandora.GetPlaylistAsync(CurrentStation.StationToken);
+                    var station = CurrentStation;
+                    var songs = await _pandora.GetPlaylistAsync(station.StationToken);
+                    // A station chosen meanwhile has cleared the queue and fetches its own songs.
+                    if (station != CurrentStation)
+                        return;
                     foreach (var song in songs)
                     {
                         _songQueue.Enqueue(song);
@@ -429,7 +433,10 @@ namespace PandAmp.ViewModels
             {
                 try
                 {
-                    var songs = await _pandora.GetPlaylistAsync(CurrentStation.StationToken);
+                    var station = CurrentStation;
+                    var songs = await _pandora.GetPlaylistAsync(station.StationToken);
+                    if (station != CurrentStation)
+                        return;
                     foreach (var fetched in songs)
                     {
                         _songQueue.Enqueue(fetched);
@@ -495,16 +502,18 @@ namespace PandAmp.ViewModels
             if (CurrentSong == null || CurrentStation == null)
                 return;
 
+            var song = CurrentSong;
             var success = await _pandora.AddFeedbackAsync(
-                CurrentStation.StationToken, CurrentSong.TrackToken, true);
+                CurrentStation.StationToken, song.TrackToken, true);
             if (success)
             {
                 // A rating of 1 is taken to mean loved, and IsCurrentSongLoved is raised by hand
                 // because Song itself does not raise the change here. Thumbs down needs no such
-                // update, since that song is skipped at once.
-                CurrentSong.SongRating = 1;
+                // update, since that song is skipped at once. The rated song is the one sent, even
+                // if another has started meanwhile.
+                song.SongRating = 1;
                 OnPropertyChanged(nameof(IsCurrentSongLoved));
-                StatusMessage = $"Thumbs up: {CurrentSong.SongName}";
+                StatusMessage = $"Thumbs up: {song.SongName}";
             }
         }
 
@@ -513,12 +522,13 @@ namespace PandAmp.ViewModels
             if (CurrentSong == null || CurrentStation == null)
                 return;
 
+            var song = CurrentSong;
             var success = await _pandora.AddFeedbackAsync(
-                CurrentStation.StationToken, CurrentSong.TrackToken, false);
-            if (success)
+                CurrentStation.StationToken, song.TrackToken, false);
+            if (success && song == CurrentSong)
             {
-                // A thumbs down takes effect only if the service accepts it. When it does, the
-                // song is stopped and the next one plays.
+                // A thumbs down takes effect only if the service accepts it. When it does and the
+                // song is still current, it is stopped and the next one plays.
                 StatusMessage = $"Thumbs down: {CurrentSong.SongName}. Skipping...";
                 _player.Stop();
                 await PlayNextSongAsync();
@@ -531,8 +541,11 @@ namespace PandAmp.ViewModels
                 return;
 
             // The result of SleepSongAsync is not checked, so the song is skipped even if the
-            // request does not succeed.
-            await _pandora.SleepSongAsync(CurrentSong.TrackToken);
+            // request does not succeed, but only while it is still current.
+            var song = CurrentSong;
+            await _pandora.SleepSongAsync(song.TrackToken);
+            if (song != CurrentSong)
+                return;
             StatusMessage = $"Won't play for a while: {CurrentSong.SongName}";
             _player.Stop();
             await PlayNextSongAsync();
