@@ -52,8 +52,7 @@ public partial class AboutWindow : Window
             CreditsPanel.Width = ScrollCanvas.ActualWidth;
             CreditsPanel.UpdateLayout();
             _creditsHeight = CreditsPanel.ActualHeight;
-            var canvasHeight = ScrollCanvas.ActualHeight;
-            _scrollOffset = canvasHeight;
+            _scrollOffset = ScrollCanvas.ActualHeight;
             Canvas.SetTop(CreditsPanel, _scrollOffset);
             _scrollTimer.Start();
         };
@@ -92,8 +91,7 @@ public partial class AboutWindow : Window
         // and restart below the bottom edge.
         if (_scrollOffset < -_creditsHeight)
         {
-            var canvasHeight = ScrollCanvas.ActualHeight;
-            _scrollOffset = canvasHeight;
+            _scrollOffset = ScrollCanvas.ActualHeight;
         }
 
         Canvas.SetTop(CreditsPanel, _scrollOffset);

@@ -21,7 +21,7 @@ public partial class EqualizerWindow : Window
 
     // Preamp
     private bool _isDraggingPreamp;
-    private double _preampPosition = 26.0;
+    private double _preampPosition = SliderCenter;
 
     // Dragging state
     private int _draggingBand = -1;
@@ -301,15 +301,11 @@ public partial class EqualizerWindow : Window
         // Compute band positions (0..112) and normalized values (0..1 with y=0 at top)
         for (int i = 0; i < 10; i++)
             _graphBandX[i] = i * (112.0 / 9.0);
-        var bandX = _graphBandX;
 
         for (int i = 0; i < 10; i++)
-            _graphBandValues[i] = _bandPositions[i] / 52.0; // 0=top ~12dB, 1=bottom ~-12dB
-        var bandVal = _graphBandValues;
+            _graphBandValues[i] = _bandPositions[i] / SliderRange; // 0=top ~12dB, 1=bottom ~-12dB
 
-        var py = _graphCurve;
-
-        for (int x = 0; x < 113; x++)
+        for (int x = 0; x < w; x++)
         {
             // Find band location
             int i0 = 0;
@@ -317,29 +313,27 @@ public partial class EqualizerWindow : Window
             {
                 // Each column takes the first segment that contains it. Columns on a shared band
                 // boundary go to the left segment.
-                if (x >= bandX[i] && x <= bandX[i + 1]) { i0 = i; break; }
+                if (x >= _graphBandX[i] && x <= _graphBandX[i + 1]) { i0 = i; break; }
                 if (i == 8) i0 = 8;
             }
 
             // The 0.001 keeps the divisor nonzero. u is the 0..1 position between band i0 and the
             // next band.
-            double u = (x - bandX[i0]) / (bandX[Math.Min(i0 + 1, 9)] - bandX[i0] + 0.001);
+            double u = (x - _graphBandX[i0]) / (_graphBandX[Math.Min(i0 + 1, 9)] - _graphBandX[i0] + 0.001);
             u = Math.Clamp(u, 0, 1);
 
             // Use neighboring bands for smooth spline
-            double v0 = bandVal[Math.Max(0, i0 - 1)];
-            double v1 = bandVal[i0];
-            double v2 = bandVal[Math.Min(9, i0 + 1)];
-            double v3 = bandVal[Math.Min(9, i0 + 2)];
+            double v0 = _graphBandValues[Math.Max(0, i0 - 1)];
+            double v1 = _graphBandValues[i0];
+            double v2 = _graphBandValues[Math.Min(9, i0 + 1)];
+            double v3 = _graphBandValues[Math.Min(9, i0 + 2)];
 
             double val = CatmullRom(v0, v1, v2, v3, u);
             // Catmull-Rom can overshoot between steep bands, so the value is clamped to stay
             // inside the graph.
-            py[x] = Math.Clamp(val, 0, 1);
+            _graphCurve[x] = Math.Clamp(val, 0, 1);
         }
 
-        int bmW = w;
-        int bmH = h;
         uint lineCol = ColorToUint(_graphLineColor);
 
         // The back buffer may be written only while locked, and the dirty rect must be added
@@ -352,8 +346,8 @@ public partial class EqualizerWindow : Window
         int stride = _graphBitmap.BackBufferStride / 4; // in uint32 units
 
         // Clear bitmap
-        for (int row = 0; row < bmH; row++)
-            for (int col = 0; col < bmW; col++)
+        for (int row = 0; row < h; row++)
+            for (int col = 0; col < w; col++)
                 basePtr[row * stride + col] = 0u;
 
         // Draw per-column with vertical line fill between consecutive points
@@ -362,8 +356,8 @@ public partial class EqualizerWindow : Window
         for (int x = 0; x < w; x++)
         {
             // Convert normalized y (0..1, 0=top) to pixel row (0..18)
-            int pixelY = (int)(py[x] * (bmH - 1));
-            pixelY = Math.Clamp(pixelY, 0, bmH - 1);
+            int pixelY = (int)(_graphCurve[x] * (h - 1));
+            pixelY = Math.Clamp(pixelY, 0, h - 1);
 
             // Fill vertically from previous pixel to current to avoid gaps
             if (prevPixelY >= 0 && prevPixelY != pixelY)
@@ -381,7 +375,7 @@ public partial class EqualizerWindow : Window
             prevPixelY = pixelY;
         }
 
-        _graphBitmap.AddDirtyRect(new Int32Rect(0, 0, bmW, bmH));
+        _graphBitmap.AddDirtyRect(new Int32Rect(0, 0, w, h));
         _graphBitmap.Unlock();
     }
 
@@ -401,7 +395,7 @@ public partial class EqualizerWindow : Window
     private static uint ColorToUint(Color c)
     {
         // BGRA layout (little-endian DWORD): Blue, Green, Red, Alpha
-        return (uint)0xFF000000 | ((uint)c.R << 16) | ((uint)c.G << 8) | (uint)c.B;
+        return 0xFF000000 | ((uint)c.R << 16) | ((uint)c.G << 8) | c.B;
     }
 
     // Standard window behaviors

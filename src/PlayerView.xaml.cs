@@ -19,8 +19,7 @@ public partial class PlayerView : UserControl
         // ignored.
         if (DataContext is not MainViewModel vm)
             return;
-        var owner = Window.GetWindow(this);
-        var dlg = new AddStationDialog(vm) { Owner = owner };
+        var dlg = new AddStationDialog(vm) { Owner = Window.GetWindow(this) };
         // Creates a station only when the dialog was confirmed and a token was picked; cancelling,
         // closing or confirming with no selection does nothing.
         if (dlg.ShowDialog() == true && dlg.SelectedMusicToken != null)

@@ -133,8 +133,8 @@ public partial class WinampWindow : Window
             var img = new Image { Width = TickerCharWidth, Height = 6, SnapsToDevicePixels = true, Visibility = Visibility.Collapsed };
             RenderOptions.SetBitmapScalingMode(img, BitmapScalingMode.NearestNeighbor);
             // Time glyphs sit at fixed 5 px slots; only their Source and Visibility change later.
-            System.Windows.Controls.Canvas.SetLeft(img, i * TickerCharWidth);
-            System.Windows.Controls.Canvas.SetTop(img, 0);
+            Canvas.SetLeft(img, i * TickerCharWidth);
+            Canvas.SetTop(img, 0);
             ShadeTimeCanvas.Children.Add(img);
             _shadeTimeImages[i] = img;
         }
@@ -446,7 +446,7 @@ public partial class WinampWindow : Window
         ImgVolumeThumb.Source = _skin.VolumeThumbNormal;
         // Volume 0..1 moves the thumb 0..54 px, the 68 px track minus the 14 px thumb.
         double thumbPos = _vm.Volume * 54; // 68 - 14
-        System.Windows.Controls.Canvas.SetLeft(ImgVolumeThumb, thumbPos);
+        Canvas.SetLeft(ImgVolumeThumb, thumbPos);
     }
 
     private void UpdatePositionDisplay()
@@ -458,7 +458,7 @@ public partial class WinampWindow : Window
             : 0;
         // Example: halfway through a song puts the thumb at 0.5 × 219 = 109.5 px.
         double thumbPos = fraction * 219; // 248 - 29
-        System.Windows.Controls.Canvas.SetLeft(ImgPosThumb, Math.Max(0, thumbPos));
+        Canvas.SetLeft(ImgPosThumb, Math.Max(0, thumbPos));
 
         // While the shade bar is being dragged, playback updates must not move the thumb from
         // under the pointer.
@@ -475,7 +475,7 @@ public partial class WinampWindow : Window
             : 0;
         // The shade thumb has 14 px of travel, 17 px bar minus 3 px thumb.
         double thumbPos = fraction * 14; // 17 - 3
-        System.Windows.Controls.Canvas.SetLeft(ImgShadePosThumb, Math.Clamp(thumbPos, 0, 14));
+        Canvas.SetLeft(ImgShadePosThumb, Math.Clamp(thumbPos, 0, 14));
     }
 
     private void UpdateTicker()
@@ -533,8 +533,8 @@ public partial class WinampWindow : Window
             if (bmp is not null)
             {
                 img.Source = bmp;
-                System.Windows.Controls.Canvas.SetLeft(img, (double)(i * TickerCharWidth - pixOffset));
-                System.Windows.Controls.Canvas.SetTop(img, 0);
+                Canvas.SetLeft(img, i * TickerCharWidth - pixOffset);
+                Canvas.SetTop(img, 0);
                 img.Visibility = Visibility.Visible;
                 // used ends at the last glyph the skin could draw; later glyphs without a bitmap
                 // stay collapsed.
@@ -577,10 +577,10 @@ public partial class WinampWindow : Window
                 _visBgBuffer[r * 76 + col] = (col % 2 == 0 && r % 2 != 0) ? _visGridPixel : _visBgPixel;
     }
 
-    private static uint ColorToUint(System.Windows.Media.Color c)
+    private static uint ColorToUint(Color c)
         => 0xFF000000 | ((uint)c.R << 16) | ((uint)c.G << 8) | c.B;
 
-    private void Visualizer_Click(object s, System.Windows.Input.MouseButtonEventArgs e)
+    private void Visualizer_Click(object s, MouseButtonEventArgs e)
     {
         // Clicks cycle Analyzer, Oscilloscope, Off and back to Analyzer.
         _visMode = _visMode switch
@@ -695,7 +695,7 @@ public partial class WinampWindow : Window
         {
             // 76 × 16 pixels × 4 bytes = 4864 bytes copied from the prebuilt background.
             fixed (uint* src = _visBgBuffer)
-                System.Buffer.MemoryCopy(src, ptr, 76 * 16 * 4, 76 * 16 * 4);
+                Buffer.MemoryCopy(src, ptr, 76 * 16 * 4, 76 * 16 * 4);
         }
         else
         {
@@ -724,13 +724,13 @@ public partial class WinampWindow : Window
                 ptr[off + 2] = color;
             }
             // Peak indicator
-            int peakPixY = (int)_peakHeights[barIdx];
-            if (peakPixY > 0 && peakPixY <= 16)
+            int peakHeight = (int)_peakHeights[barIdx];
+            if (peakHeight > 0 && peakHeight <= 16)
             {
                 // A peak at height h is drawn on row 16 − h, the same row as the top pixel of a
                 // bar of height h.
-                int ppY = 16 - peakPixY;
-                int off = ppY * stride + x;
+                int peakPixY = 16 - peakHeight;
+                int off = peakPixY * stride + x;
                 ptr[off] = _visPeakPixel;
                 ptr[off + 1] = _visPeakPixel;
                 ptr[off + 2] = _visPeakPixel;
@@ -748,12 +748,12 @@ public partial class WinampWindow : Window
         _visBitmap.Lock();
         var ptr = (uint*)_visBitmap.BackBuffer;
         int stride = _visBitmap.BackBufferStride / 4;
-        uint bgBar = _visBgPixel;
+        uint bg = _visBgPixel;
 
         // Clear to background (opaque - fast for small area)
         for (int y = 0; y < 16; y++)
             for (int x = 0; x < 76; x++)
-                ptr[y * stride + x] = bgBar;
+                ptr[y * stride + x] = bg;
 
         // Draw waveform with connected lines
         uint color = _visOscPixel;
@@ -1013,7 +1013,7 @@ public partial class WinampWindow : Window
         // The pointer x across the 17 px bar is turned into a 0..1 fraction and spread over the 14
         // px travel; this only moves the thumb.
         double thumbPos = Math.Clamp(mouseX / 17.0, 0, 1) * 14;
-        System.Windows.Controls.Canvas.SetLeft(ImgShadePosThumb, Math.Clamp(thumbPos, 0, 14));
+        Canvas.SetLeft(ImgShadePosThumb, Math.Clamp(thumbPos, 0, 14));
     }
 
     // Close button
@@ -1128,7 +1128,7 @@ public partial class WinampWindow : Window
         ImgBalanceBg.Source = _skin.GetBalanceFrame(t);
         ImgBalanceThumb.Source = _skin.BalanceThumbNormal ?? _skin.VolumeThumbNormal;
         double thumbPos = t * (38.0 - 14.0); // canvas width minus thumb width
-        System.Windows.Controls.Canvas.SetLeft(ImgBalanceThumb, thumbPos);
+        Canvas.SetLeft(ImgBalanceThumb, thumbPos);
     }
 
     // Volume slider drag
@@ -1156,8 +1156,7 @@ public partial class WinampWindow : Window
     {
         if (_vm is null) return;
         // Volume is the pointer position across the full 68 px track, clamped to 0..1.
-        double vol = Math.Clamp(mouseX / 68.0, 0, 1);
-        _vm.Volume = vol;
+        _vm.Volume = Math.Clamp(mouseX / 68.0, 0, 1);
     }
 
     // Balance slider drag
@@ -1187,8 +1186,7 @@ public partial class WinampWindow : Window
         // Map canvas position to -1..+1
         double localPos = mouseX / 38.0; // 0..1 within track
         // Example: x = 19 on the 38 px track gives 0, the centre.
-        double bal = Math.Clamp(localPos * 2.0 - 1.0, -1.0, 1.0);
-        _vm.Balance = bal;
+        _vm.Balance = Math.Clamp(localPos * 2.0 - 1.0, -1.0, 1.0);
     }
 
     // Position bar drag
@@ -1208,7 +1206,7 @@ public partial class WinampWindow : Window
         // While dragging only the thumb moves, over the same 219 px travel as
         // UpdatePositionDisplay.
         double fraction = Math.Clamp(mouseX / 248.0, 0, 1);
-        System.Windows.Controls.Canvas.SetLeft(ImgPosThumb, fraction * (219.0));
+        Canvas.SetLeft(ImgPosThumb, fraction * 219.0);
     }
 
     private void Pos_MouseUp(object s, MouseButtonEventArgs e)
@@ -1302,17 +1300,17 @@ public partial class WinampWindow : Window
 
     public void LoadSkinFromDialog()
     {
-        var dlg = new Microsoft.Win32.OpenFileDialog
+        var dlg = new OpenFileDialog
         {
             Title = "Load Winamp Skin",
             Filter = "Winamp Skins (*.wsz)|*.wsz|ZIP files (*.zip)|*.zip|All files (*.*)|*.*",
             Multiselect = false
         };
 
-        var skinsDir = System.IO.Path.Combine(
+        var skinsDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "PandAmp", "Skins");
-        if (System.IO.Directory.Exists(skinsDir))
+        if (Directory.Exists(skinsDir))
             dlg.InitialDirectory = skinsDir;
 
         if (dlg.ShowDialog() == true)
